@@ -149,7 +149,7 @@ internal static class LauncherUpdater
                 var release = ParseManifest(new UTF8Encoding(false, true).GetString(bytes), feedUrl);
                 return new LauncherUpdateResult
                 {
-                    Status = release.launcher_build > currentLauncherBuild ? LauncherUpdateStatus.UpdateAvailable : LauncherUpdateStatus.UpToDate,
+                    Status = release.launcher_build > currentLauncherBuild ? LauncherUpdateStatus.Available : LauncherUpdateStatus.UpToDate,
                     ReleaseInfo = release,
                     CurrentLauncherBuild = currentLauncherBuild
                 };

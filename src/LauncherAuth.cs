@@ -18,7 +18,6 @@ using System.Text;
 using System.Text.RegularExpressions;
 using System.Threading;
 using System.Threading.Tasks;
-using Release;
 
 internal static class LauncherAuth
 {
@@ -28,9 +27,10 @@ internal static class LauncherAuth
     /// </summary>
     internal const string DefaultApiBase = "https://auth-gateway.example";
     /// <summary>
-    /// CandidateBases always tries this base last; NormalizeBase never falls back to it.
+    /// CandidateBases always tries this base last; NormalizeBase never falls back to it. The
+    /// environment variable CHRONICLE_FALLBACK_API_BASE replaces it when set.
     /// </summary>
-    internal const string FallbackApiBase = "https://203.0.113.10";
+    internal static readonly string FallbackApiBase = Environment.GetEnvironmentVariable("CHRONICLE_FALLBACK_API_BASE") ?? "https://203.0.113.10";
     /// <summary>
     /// Anchored at both ends and limited to ASCII digits, so "012345" matches while "12345" and
     /// "1234567" do not.

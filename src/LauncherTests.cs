@@ -975,8 +975,9 @@ internal static class LauncherTests
             foreach (string path in hostilePaths)
                 Reject(() => { Installer.SafePath(root, path); }, "reject path " + path);
             Check(Installer.SafePath(root, "PRO_C/Content/Paks/test.ucas").StartsWith(root), "valid nested path");
-            // NormalizeRoot must refuse a bare drive root as an install folder.
-            Reject(() => { Installer.NormalizeRoot("C:\\"); }, "reject disk root");
+            // NormalizeRoot must refuse a bare drive root as an install folder; this platform's
+            // root is taken, since "C:\\" is no root outside Windows.
+            Reject(() => { Installer.NormalizeRoot(Path.GetPathRoot(Path.GetTempPath())); }, "reject disk root");
 
             // The 131072-byte body counts 0 to 250 and repeats. That prime period never lines up
             // with the 32768-byte resume point, so resuming from the wrong offset writes wrong

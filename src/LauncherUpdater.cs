@@ -19,7 +19,7 @@ using System.Threading.Tasks;
 
 internal static class News
 {
-    internal const string Url = "https://download.game-portal.example/launcher/news.json";
+    internal const string Url = Release.Origin + "/launcher/news.json";
 
     internal static List<NewsItem> BuiltIn()
     {
@@ -76,12 +76,12 @@ internal static class News
                 Uri parsed;
                 // A link survives only if it is absolute, uses HTTPS and its host is the portal
                 // domain or one of its subdomains. The leading dot in the suffix check stops a
-                // host such as "xgame-portal.example" from passing; rejected links become null
+                // host such as "xchronicle.example" from passing; rejected links become null
                 // rather than dropping the item.
                 if (!Uri.TryCreate(url, UriKind.Absolute, out parsed) ||
                     parsed.Scheme != Uri.UriSchemeHttps ||
-                    (!parsed.Host.Equals("game-portal.example", StringComparison.OrdinalIgnoreCase) &&
-                     !parsed.Host.EndsWith(".game-portal.example", StringComparison.OrdinalIgnoreCase)))
+                    (!parsed.Host.Equals("chronicle.example", StringComparison.OrdinalIgnoreCase) &&
+                     !parsed.Host.EndsWith(".chronicle.example", StringComparison.OrdinalIgnoreCase)))
                     url = null;
             }
 
@@ -123,6 +123,17 @@ internal static class News
         }
         catch { return null; }
     }
+}
+
+/// <summary>
+/// One news entry as News.Parse and News.BuiltIn give it; url is null when the link was refused.
+/// </summary>
+public sealed class NewsItem
+{
+    public string category;
+    public string date;
+    public string title;
+    public string url;
 }
 
 public sealed class LauncherRelease

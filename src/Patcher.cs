@@ -42,9 +42,9 @@ internal static class Patcher
     /// </summary>
     internal static string FeedUrlFor(long build)
     {
-        if (build == 2026112303L) return "https://download.launcher.example/updates/windows/from-2026112303/manifest.json";
-        if (build == 2026112601L) return "https://download.launcher.example/updates/windows/from-2026112601/manifest.json";
-        return "https://download.launcher.example/updates/windows/stable/manifest.json";
+        if (build == 2026112303L) return Release.UpdateFeedFrom112303Url;
+        if (build == 2026112601L) return Release.UpdateFeedFrom112601Url;
+        return Release.UpdateFeedUrl;
     }
 
     /// <summary>
@@ -186,7 +186,7 @@ internal static class Patcher
         // The channel must equal the one passed in, and base_build must lie between 1 and build,
         // so a plan never moves backwards.
         Require(Json.Integer(root, "schema", out schema) && schema == 1
-            && Json.String(root, "product_id") == "PRO-C-Chronicle-Windows"
+            && Json.String(root, "product_id") == Release.Product
             && Json.String(root, "platform") == "Win64"
             && Json.String(root, "channel") == channel
             && !String.IsNullOrEmpty(version) && version!.Length <= 100
@@ -334,8 +334,8 @@ internal static class Patcher
         long installed = CurrentBuild(root);
         string feed = FeedUrlFor(installed);
         FeedResult candidate = await CheckFeed(client, installed, feed, token).ConfigureAwait(false);
-        if (candidate.Status == FeedStatus.NoFeed && feed != "https://download.launcher.example/updates/windows/stable/manifest.json")
-            return await CheckFeed(client, installed, "https://download.launcher.example/updates/windows/stable/manifest.json", token).ConfigureAwait(false);
+        if (candidate.Status == FeedStatus.NoFeed && feed != Release.UpdateFeedUrl)
+            return await CheckFeed(client, installed, Release.UpdateFeedUrl, token).ConfigureAwait(false);
         return candidate;
     }
 

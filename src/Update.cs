@@ -105,6 +105,12 @@ internal static class Json {
     }
 
     /// <summary>
+    /// Serialize and Deserialize pass through to the shared serializer Release.Json.
+    /// </summary>
+    internal static string Serialize(object value) { return Release.Json.Serialize(value); }
+    internal static T Deserialize<T>(string text) { return Release.Json.Deserialize<T>(text); }
+
+    /// <summary>
     /// The output has no byte order mark.
     /// </summary>
     internal static byte[] Bytes(object value) { return new UTF8Encoding(false).GetBytes(Release.Json.Serialize(value)); }
