@@ -124,11 +124,13 @@ sealed class FixtureHandler : HttpMessageHandler {
 
 /// <summary>
 /// Looks up replies by exact absolute URI and returns 404 for unknown ones. Requests counts every
-/// call, misses included.
+/// call, misses included. Statuses gives a whole reply another status than 200, as a server that
+/// refuses with an error body does.
 /// </summary>
 sealed class RouteHandler : HttpMessageHandler {
     internal int Requests;
     internal readonly System.Collections.Generic.Dictionary<string, byte[]> Routes = new System.Collections.Generic.Dictionary<string, byte[]>(StringComparer.Ordinal);
+    internal readonly System.Collections.Generic.Dictionary<string, HttpStatusCode> Statuses = new System.Collections.Generic.Dictionary<string, HttpStatusCode>(StringComparer.Ordinal);
     protected override System.Threading.Tasks.Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, System.Threading.CancellationToken token) {
         Requests++;
         byte[] body;
@@ -144,7 +146,8 @@ sealed class RouteHandler : HttpMessageHandler {
             partial.Content.Headers.ContentRange = new System.Net.Http.Headers.ContentRangeHeaderValue(from, to, body.Length);
             return System.Threading.Tasks.Task.FromResult(partial);
         }
-        HttpResponseMessage response = new HttpResponseMessage(HttpStatusCode.OK) { Content = new ByteArrayContent(body) };
+        HttpStatusCode status;
+        HttpResponseMessage response = new HttpResponseMessage(Statuses.TryGetValue(request.RequestUri.AbsoluteUri, out status) ? status : HttpStatusCode.OK) { Content = new ByteArrayContent(body) };
         response.Content.Headers.ContentLength = body.Length;
         return System.Threading.Tasks.Task.FromResult(response);
     }

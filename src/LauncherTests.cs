@@ -350,24 +350,28 @@ internal static class LauncherTests
             // FileShare.None blocks every other open of the marker, including opens by this
             // process, until the using block ends. That is why the checks that read the marker
             // come after it closes.
-            using (FileStream locked = new FileStream(markerPath, FileMode.Open, FileAccess.Read, FileShare.None))
+            // Windows only: Mono elsewhere does not enforce FileShare.None.
+            if (Environment.OSVersion.Platform == PlatformID.Win32NT)
             {
-                bool lockedPatchFailed = false;
-                // The failure may surface as IOException or UnauthorizedAccessException, so a
-                // local catch is used instead of Reject, which only recognises IOException.
-                try { Patcher.Update(client, game, feed.Plan, new QuietProgress(), CancellationToken.None).GetAwaiter().GetResult(); }
-                catch (IOException) { lockedPatchFailed = true; }
-                catch (UnauthorizedAccessException) { lockedPatchFailed = true; }
-                Check(lockedPatchFailed, "locked client-build.json aborts patch");
+                using (FileStream locked = new FileStream(markerPath, FileMode.Open, FileAccess.Read, FileShare.None))
+                {
+                    bool lockedPatchFailed = false;
+                    // The failure may surface as IOException or UnauthorizedAccessException, so a
+                    // local catch is used instead of Reject, which only recognises IOException.
+                    try { Patcher.Update(client, game, feed.Plan, new QuietProgress(), CancellationToken.None).GetAwaiter().GetResult(); }
+                    catch (IOException) { lockedPatchFailed = true; }
+                    catch (UnauthorizedAccessException) { lockedPatchFailed = true; }
+                    Check(lockedPatchFailed, "locked client-build.json aborts patch");
+                }
+                // Rollback must leave all three files as they were: the manifest bytes, the css with
+                // its old content rather than the downloaded one, and the marker.
+                Check(File.ReadAllBytes(Path.Combine(game, "install-manifest.json")).SequenceEqual(manifestBeforeCommit),
+                    "rollback restores install-manifest.json when client-build.json write fails");
+                Check(File.ReadAllBytes(Path.Combine(game, "PRO_C/Content/MobileTerminal/game-theme.css")).SequenceEqual(oldPatch),
+                    "rollback restores patched payload file");
+                Check(File.ReadAllBytes(markerPath).SequenceEqual(marker),
+                    "rollback preserves original client-build.json");
             }
-            // Rollback must leave all three files as they were: the manifest bytes, the css with
-            // its old content rather than the downloaded one, and the marker.
-            Check(File.ReadAllBytes(Path.Combine(game, "install-manifest.json")).SequenceEqual(manifestBeforeCommit),
-                "rollback restores install-manifest.json when client-build.json write fails");
-            Check(File.ReadAllBytes(Path.Combine(game, "PRO_C/Content/MobileTerminal/game-theme.css")).SequenceEqual(oldPatch),
-                "rollback restores patched payload file");
-            Check(File.ReadAllBytes(markerPath).SequenceEqual(marker),
-                "rollback preserves original client-build.json");
 
             // With the lock released the same plan applies. Update returns the path of a backup
             // directory, which must exist afterwards.
@@ -527,18 +531,33 @@ internal static class LauncherTests
         using (HttpClient client2 = Installer.Client(handler2))
         {
             string markerBeforeLocked = Path.Combine(gameDel, "client-build.json");
-            // Same failure injection as before, but now with deletions pending. After the aborted
-            // commit, both files that were to be deleted must be back in place.
-            using (FileStream locked = new FileStream(markerBeforeLocked, FileMode.Open, FileAccess.Read, FileShare.None))
+            // Windows only: Mono elsewhere does not enforce FileShare.None.
+            if (Environment.OSVersion.Platform == PlatformID.Win32NT)
             {
-                bool lockFail = false;
-                try { Patcher.Update(client2, gameDel, planDel, new QuietProgress(), CancellationToken.None).GetAwaiter().GetResult(); }
-                catch (IOException) { lockFail = true; }
-                catch (UnauthorizedAccessException) { lockFail = true; }
-                Check(lockFail, "locked marker aborts delete_files update");
+                // Same failure injection as before, but now with deletions pending. After the aborted
+                // commit, both files that were to be deleted must be back in place.
+                using (FileStream locked = new FileStream(markerBeforeLocked, FileMode.Open, FileAccess.Read, FileShare.None))
+                {
+                    bool lockFail = false;
+                    try { Patcher.Update(client2, gameDel, planDel, new QuietProgress(), CancellationToken.None).GetAwaiter().GetResult(); }
+                    catch (IOException) { lockFail = true; }
+                    catch (UnauthorizedAccessException) { lockFail = true; }
+                    Check(lockFail, "locked marker aborts delete_files update");
+                }
+                Check(File.Exists(Path.Combine(gameDel, nvigiModel)) && File.Exists(Path.Combine(gameDel, obsoleteRuntime)),
+                    "rollback restores deleted obsolete face model files");
             }
-            Check(File.Exists(Path.Combine(gameDel, nvigiModel)) && File.Exists(Path.Combine(gameDel, obsoleteRuntime)),
-                "rollback restores deleted obsolete face model files");
+            // Mono outside Windows does not enforce FileShare.None, so here the commit is failed
+            // by a progress sink that throws once the onnxruntime.dll swap is done and the
+            // deletions are reported. Payload, held deletions, manifest and marker must be back.
+            byte[] manifestBeforeDelete = File.ReadAllBytes(Path.Combine(gameDel, "install-manifest.json"));
+            RelayProgress failAfterSwap = new RelayProgress(p => { if (p.Text.StartsWith("正在清理", StringComparison.Ordinal)) throw new IOException("injected commit failure"); });
+            Reject(() => { Patcher.Update(client2, gameDel, planDel, failAfterSwap, CancellationToken.None).GetAwaiter().GetResult(); }, "failed commit aborts delete_files update");
+            Check(!File.Exists(Path.Combine(gameDel, onnxPathLimgrave)) && File.Exists(Path.Combine(gameDel, nvigiModel))
+                  && File.Exists(Path.Combine(gameDel, obsoleteRuntime))
+                  && File.ReadAllBytes(Path.Combine(gameDel, "install-manifest.json")).SequenceEqual(manifestBeforeDelete)
+                  && File.ReadAllBytes(Path.Combine(gameDel, "client-build.json")).SequenceEqual(markerDel),
+                "rollback after failed commit restores payload, deletions, manifest and marker");
 
             // A successful run must remove the two files, prune the plugin directory they leave
             // empty, drop the deleted-hold folder from the backup, install the new dll and advance
@@ -877,6 +896,41 @@ internal static class LauncherTests
     }
 
     /// <summary>
+    /// Sign in, register and news against an in-memory host: the answers LauncherAuth and News
+    /// take from it, a refusal with an error body, and the field checks that refuse before any
+    /// request is sent.
+    /// </summary>
+    private static void TestSignInAndNews()
+    {
+        RouteHandler routes = new RouteHandler();
+        routes.Routes["https://chronicle.example/api/ue/auth"] = Encoding.UTF8.GetBytes("{\"uid\":\"694641\",\"sessionToken\":\"token-1\"}");
+        routes.Routes["https://chronicle.example/api/ue/profile"] = Encoding.UTF8.GetBytes("{\"profile\":{\"playerName\":\"观星者\"}}");
+        using (HttpClient client = Installer.Client(routes))
+        {
+            AuthResponse login = LauncherAuth.LoginAsync(client, "694641", "pass123456", Release.Build, "https://chronicle.example", CancellationToken.None).GetAwaiter().GetResult();
+            Check(login.Ok && login.Uid == "694641" && login.SessionToken == "token-1" && login.ApiBase == "https://chronicle.example" && login.PlayerName == "观星者",
+                "sign in gives uid, token, answering base and profile name");
+            AuthResponse registered = LauncherAuth.RegisterAsync(client, "pass123456", "pass123456", Release.Build, "https://chronicle.example", CancellationToken.None).GetAwaiter().GetResult();
+            Check(registered.Ok && registered.Uid == "694641" && registered.NewRegistration, "register gives the server's uid as a new registration");
+            int sent = routes.Requests;
+            Check(!LauncherAuth.LoginAsync(client, "694641", "", Release.Build, "https://chronicle.example", CancellationToken.None).GetAwaiter().GetResult().Ok
+                  && !LauncherAuth.RegisterAsync(client, "pass123456", "pass654321", Release.Build, "https://chronicle.example", CancellationToken.None).GetAwaiter().GetResult().Ok
+                  && routes.Requests == sent,
+                "empty password and mismatched confirmation are refused before any request");
+            routes.Routes["https://chronicle.example/api/ue/auth"] = Encoding.UTF8.GetBytes("{\"error\":\"密码错误。\"}");
+            routes.Statuses["https://chronicle.example/api/ue/auth"] = System.Net.HttpStatusCode.Unauthorized;
+            AuthResponse refused = LauncherAuth.LoginAsync(client, "694641", "wrong-pass", Release.Build, "https://chronicle.example", CancellationToken.None).GetAwaiter().GetResult();
+            Check(!refused.Ok && refused.Error == "密码错误。", "wrong password gives the server's error");
+
+            routes.Routes[News.Url] = Encoding.UTF8.GetBytes("[{\"category\":\"event\",\"date\":\"2026-12-01\",\"title\":\"服务器公告\"}]");
+            List<NewsItem> served = News.Load(client, CancellationToken.None, false).GetAwaiter().GetResult();
+            Check(served != null && served.Count == 1 && served[0].title == "服务器公告" && served[0].date == "12/01", "news loads the served feed");
+            routes.Routes.Remove(News.Url);
+            Check(News.Load(client, CancellationToken.None, false).GetAwaiter().GetResult() == null, "news gives null on 404");
+        }
+    }
+
+    /// <summary>
     /// Entry point for every test mode. args[0] names the mode, and args[1], when present, is the
     /// output path, defaulting to launcher-test-result.json in the current directory. Each mode
     /// returns 0 when it finishes.
@@ -1089,6 +1143,7 @@ internal static class LauncherTests
             // Runs the hotpatch, repair, news, legacy replace, multi-hop and vault tests inside
             // the same root.
             TestPatchRepairAndNews(root, body);
+            TestSignInAndNews();
 
             // Adaptive scaling across common working areas and DPI settings.
             Tuple<string, Rectangle, float>[] screens = new Tuple<string, Rectangle, float>[]
