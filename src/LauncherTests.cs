@@ -569,6 +569,13 @@ internal static class LauncherTests
         File.WriteAllBytes(Path.Combine(game, "PRO_C.exe"), new byte[16]);
         IReadOnlyList<FileRecord> damaged = Repairer.Verify(game, new QuietProgress(), CancellationToken.None);
         Check(damaged.Count == 1 && damaged[0].path == "PRO_C.exe", "verify finds exact damaged file");
+        // An archive whose PRO_C.exe has the recorded size but other bytes fails the hash check, so
+        // repair refuses it and the damaged file keeps its sixteen zero bytes.
+        string badSource = Path.Combine(root, "repair-bad.zip");
+        FixtureZip(badSource, new Dictionary<string, byte[]> { { "PRO_C.exe", body.Reverse().ToArray() } });
+        using (FileStream bad = File.OpenRead(badSource))
+            Reject(() => Repairer.RepairFromArchive(bad, game, damaged, "Windows/", new QuietProgress(), CancellationToken.None), "repair refuses archive entry that does not match installed record");
+        Check(File.ReadAllBytes(Path.Combine(game, "PRO_C.exe")).SequenceEqual(new byte[16]), "refused repair leaves damaged file as it was");
         RouteHandler repairHandler = new RouteHandler();
         byte[] sourceBytes = File.ReadAllBytes(repairSource);
         // The zip bytes are registered under the release archive URL. HttpRangeStream is given the
