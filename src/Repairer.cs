@@ -12,7 +12,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
-using System.Security.Cryptography;
 using System.Text;
 using System.Threading;
 
@@ -144,24 +143,22 @@ internal static class Repairer
                 Installer.NoReparse(incoming);
                 try
                 {
+                    long written = 0;
                     using (var input = entry.Open())
-                    using (var sha = SHA256.Create())
                     using (var file = new FileStream(incoming, FileMode.Create, FileAccess.Write, FileShare.None))
                     {
-                        var buffer = new byte[1024 * 1024]; long written = 0; int count;
+                        var buffer = new byte[1024 * 1024]; int count;
                         while ((count = input.Read(buffer, 0, buffer.Length)) > 0)
                         {
                             token.ThrowIfCancellationRequested();
                             written += count;
                             Installer.Require(written <= record.bytes, "修复内容超出清单大小：" + record.path);
-                            file.Write(buffer, 0, count); sha.TransformBlock(buffer, 0, count, null, 0);
+                            file.Write(buffer, 0, count);
                             progress.Report(new ProgressInfo("正在修复游戏文件  " + record.path, (int)((done + written) * 100L / total)));
                         }
-                        sha.TransformFinalBlock(new byte[0], 0, 0);
-                        Installer.Require(written == record.bytes && BitConverter.ToString(sha.Hash).Replace("-", String.Empty).ToLowerInvariant() == record.sha256,
-                            "修复文件校验失败：" + record.path);
                         file.Flush(true);
                     }
+                    Installer.Require(written == record.bytes && Installer.HashFile(incoming, token) == record.sha256, "修复文件校验失败：" + record.path);
                     Patcher.ReplaceFile(incoming, target);
                 }
                 finally
