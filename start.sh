@@ -3,21 +3,25 @@
 # (as root, through sudo when needed), starts the HTTPS stand-in stubs/server.py on the data
 # folder, and runs build/ChronicleLauncher.exe under Mono with the DPAPI stand-in
 # (build/libcrypt32.so), powershell.exe from stubs/ on PATH and the sign-in fallback base on
-# https://auth-fallback.example; under Xvfb when $DISPLAY is empty. The server stops when the
-# launcher exits. Arguments are passed on to the launcher.
+# https://auth-fallback.example; all of it under Xvfb when $DISPLAY is empty. The server stops when
+# the launcher exits, or when a launcher that a self-update started again has exited too. Arguments
+# are passed on to the launcher. PowerShell (NuGet's .NET tool PowerShell, which
+# stubs/powershell.exe runs) is installed into build/pwsh/ when it is missing.
 #
 # Data folder: $CHRONICLE_STUB_DATA, default ./stub-data. The server serves
-# <data>/<host>/<path> and keeps accounts in <data>/accounts.json; logs (server.log, powershell/)
+# <data>/<host>/<path> and keeps accounts in <data>/accounts.json; logs (server.log)
 # go to $CHRONICLE_STUB_LOG, default <data>/logs. A sample news.json is created when absent.
 set -euo pipefail
 cd "$(dirname "$0")"
 root=$PWD
+if [ -z "${DISPLAY:-}" ]; then exec xvfb-run -a -s "-screen 0 1920x1080x24" "$root/start.sh" "$@"; fi
 data=$(realpath -m "${CHRONICLE_STUB_DATA:-stub-data}")
 export CHRONICLE_STUB_LOG=${CHRONICLE_STUB_LOG:-$data/logs}
 sudo=""
 [ "$(id -u)" = 0 ] || sudo=sudo
 
 ./build.sh
+[ -x build/pwsh/pwsh ] || dotnet tool install --tool-path build/pwsh PowerShell --version 7.6.10
 $sudo stubs/setup.sh
 
 news="$data/download.chronicle.example/launcher/news.json"
@@ -48,10 +52,9 @@ done
 
 export PATH="$root/stubs:$PATH"
 export CHRONICLE_FALLBACK_API_BASE=https://auth-fallback.example
-launcher=(env LD_LIBRARY_PATH="$root/build" LD_PRELOAD="$root/build/libcrypt32.so" mono "$root/build/ChronicleLauncher.exe" "$@")
-if [ -z "${DISPLAY:-}" ]; then
-    launcher=(xvfb-run -a -s "-screen 0 1920x1080x24" "${launcher[@]}")
-fi
 status=0
-"${launcher[@]}" || status=$?
+env LD_LIBRARY_PATH="$root/build" LD_PRELOAD="$root/build/libcrypt32.so" mono "$root/build/ChronicleLauncher.exe" "$@" || status=$?
+# A launcher self-update runs stubs/powershell.exe, which starts the new launcher from build/ once
+# this one has exited; the server and the display stay until those have ended too.
+while pgrep -f "$root/(stubs|build)/" >/dev/null; do sleep 1; done
 exit "$status"
