@@ -3,10 +3,10 @@
 # (as root, through sudo when needed), starts the HTTPS stand-in stubs/server.py on the data
 # folder, and runs build/ChronicleLauncher.exe under Mono with the DPAPI stand-in
 # (build/libcrypt32.so), powershell.exe from stubs/ on PATH and the sign-in fallback base on
-# https://auth-fallback.example; all of it under Xvfb when $DISPLAY is empty. The server stops when
-# the launcher exits, or when a launcher that a self-update started again has exited too. Arguments
-# are passed on to the launcher. PowerShell (NuGet's .NET tool PowerShell, which
-# stubs/powershell.exe runs) is installed into build/pwsh/ when it is missing.
+# https://auth-fallback.example; all of it under Xvfb when $DISPLAY is empty. The server stops once
+# the launcher, and a launcher that a self-update started again, have exited. Arguments are passed
+# on to the launcher. PowerShell 7.6.10 for stubs/powershell.exe (NuGet's .NET tool) is installed
+# into build/pwsh/ when it is missing.
 #
 # Data folder: $CHRONICLE_STUB_DATA, default ./stub-data. The server serves
 # <data>/<host>/<path> and keeps accounts in <data>/accounts.json; logs (server.log)
