@@ -125,7 +125,8 @@ sealed class FixtureHandler : HttpMessageHandler {
 /// <summary>
 /// Looks up replies by exact absolute URI and returns 404 for unknown ones. Requests counts every
 /// call, misses included. Statuses gives a whole reply another status than 200, as a server that
-/// refuses with an error body does.
+/// refuses with an error body does. A null reply never comes: the request waits until it is
+/// cancelled, as a server that hangs does.
 /// </summary>
 sealed class RouteHandler : HttpMessageHandler {
     internal int Requests;
@@ -135,6 +136,7 @@ sealed class RouteHandler : HttpMessageHandler {
         Requests++;
         byte[] body;
         if (!Routes.TryGetValue(request.RequestUri.AbsoluteUri, out body)) return System.Threading.Tasks.Task.FromResult(new HttpResponseMessage(HttpStatusCode.NotFound));
+        if (body == null) return System.Threading.Tasks.Task.Delay(Timeout.Infinite, token).ContinueWith(t => new HttpResponseMessage(), System.Threading.Tasks.TaskContinuationOptions.OnlyOnRanToCompletion);
         if (request.Headers.Range != null) {
             System.Net.Http.Headers.RangeItemHeaderValue range = System.Linq.Enumerable.Single(request.Headers.Range.Ranges);
             // An open end stops at the last byte. For example, with 100 bytes, bytes=40- gives

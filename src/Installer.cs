@@ -715,7 +715,10 @@ internal static class Installer
     internal static async Task Install(string root, IProgress<ProgressInfo> progress, CancellationToken token)
     {
         root = NormalizeRoot(root);
-        var existing = InstalledManifest(root);
+        // A legacy replace keeps the old manifest in the download cache until the new files are in
+        // place, so a retry after its old files were cleared still replaces in place.
+        var legacyManifest = SafePath(root + ".download-cache", "legacy-install-manifest.json");
+        var existing = InstalledManifest(root) ?? (File.Exists(legacyManifest) ? ReadManifest(File.ReadAllBytes(legacyManifest), false) : null);
         // legacyUnzip means root holds an older distribution to replace in place, keeping saves;
         // otherwise root must be absent or empty.
         var legacyUnzip = existing != null && !IsLimgrave(existing);
@@ -736,6 +739,7 @@ internal static class Installer
                 "临时安装目录已被其他文件占用。");
         }
         Directory.CreateDirectory(download);
+        if (legacyUnzip) File.WriteAllText(legacyManifest, Release.Json.Serialize(existing));
         // Opened with FileShare.None, so a second launcher opening it gets an IOException and two
         // installs never share the cache.
         using (var archiveLock = new FileStream(Path.Combine(download, "install.lock"), FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None))
@@ -798,6 +802,7 @@ internal static class Installer
                 }
                 progress.Report(new ProgressInfo("正在切换到精简新版…", 99));
                 MoveStagedIntoRoot(stage, root);
+                File.Delete(legacyManifest);
             }
             // The cached archive is removed only after everything succeeded, so any earlier
             // failure can resume without downloading again.

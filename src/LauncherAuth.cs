@@ -513,8 +513,9 @@ internal static class LauncherAuth
     /// <summary>
     /// Serializes once and tries each candidate in order. It moves on when the default base answers
     /// 403, 404 or 451 with an empty or unparseable body, when a 2xx body does not parse, or when
-    /// anything other than cancellation throws. It stops at the first other non-2xx, or at a 2xx
-    /// that lacks a token or a valid UID. Cancellation is rethrown and ends the whole loop.
+    /// anything other than cancellation of token throws, the client's own timeout included. It
+    /// stops at the first other non-2xx, or at a 2xx that lacks a token or a valid UID.
+    /// Cancellation of token is rethrown and ends the whole loop.
     /// </summary>
     private static async Task<AuthResponse> PostAuthAsync(HttpClient client, Dictionary<string, object> body, string preferredBase, CancellationToken token)
     {
@@ -574,7 +575,7 @@ internal static class LauncherAuth
                     }
                 }
             }
-            catch (OperationCanceledException)
+            catch (OperationCanceledException) when (token.IsCancellationRequested)
             {
                 throw;
             }

@@ -760,6 +760,30 @@ internal static class LauncherTests
                 "clean-replaced install passes full SHA-256 verify");
             // Once the install is current, CleanLegacyInstall with its manifest must refuse.
             Reject(() => { Installer.CleanLegacyInstall(legGame, newMan); }, "refuse to clean an already up-to-date install");
+
+            // A legacy update that cleared the old files for space and was then interrupted must
+            // replace in place again on the next try, not be refused as an occupied folder.
+            // Install runs with a cancelled token, so each try stops at the manifest download.
+            string swapGame = Path.Combine(root, "legacy-swap-game");
+            Directory.CreateDirectory(Path.Combine(swapGame, "PRO_C/Binaries/Win64"));
+            Directory.CreateDirectory(Path.Combine(swapGame, "PRO_C/Saved/SaveGames"));
+            File.WriteAllBytes(Path.Combine(swapGame, "PRO_C.exe"), oldExe);
+            File.WriteAllBytes(Path.Combine(swapGame, "PRO_C/Binaries/Win64/PRO_C-Win64-Shipping.exe"), oldExe);
+            File.WriteAllBytes(Path.Combine(swapGame, "PRO_C/Saved/SaveGames/slot1.sav"), saveSlot);
+            File.WriteAllBytes(Path.Combine(swapGame, "install-manifest.json"), Serialize(legManifest));
+            CancellationTokenSource interrupted = new CancellationTokenSource();
+            interrupted.Cancel();
+            Func<bool> tryUpdate = () =>
+            {
+                try { Installer.Install(swapGame, new QuietProgress(), interrupted.Token).GetAwaiter().GetResult(); }
+                catch (OperationCanceledException) { return true; }
+                catch (IOException) { }
+                return false;
+            };
+            Check(tryUpdate(), "legacy update starts in place");
+            Installer.CleanLegacyInstall(swapGame, legManifest);
+            Check(tryUpdate() && File.ReadAllBytes(Path.Combine(swapGame, "PRO_C/Saved/SaveGames/slot1.sav")).SequenceEqual(saveSlot),
+                "legacy update resumes in place after its old files were cleared");
         }
 
         // Rebases multihop-game onto 2026120901 by rewriting the marker and the manifest's build,
@@ -928,6 +952,16 @@ internal static class LauncherTests
             routes.Statuses["https://chronicle.example/api/ue/auth"] = System.Net.HttpStatusCode.Unauthorized;
             AuthResponse refused = LauncherAuth.LoginAsync(client, "694641", "wrong-pass", Release.Build, "https://chronicle.example", CancellationToken.None).GetAwaiter().GetResult();
             Check(!refused.Ok && refused.Error == "密码错误。", "wrong password gives the server's error");
+            // A base that hangs until the client's own timeout, with the caller's token never
+            // cancelled, is passed over like a failed one, and the fallback base signs in.
+            routes.Routes["https://chronicle.example/api/ue/auth"] = null;
+            routes.Routes[LauncherAuth.FallbackApiBase + "/api/ue/auth"] = Encoding.UTF8.GetBytes("{\"uid\":\"694641\",\"sessionToken\":\"token-2\"}");
+            using (HttpClient hanging = Installer.Client(routes))
+            {
+                hanging.Timeout = TimeSpan.FromSeconds(1);
+                AuthResponse fallback = LauncherAuth.LoginAsync(hanging, "694641", "pass123456", Release.Build, "https://chronicle.example", CancellationToken.None).GetAwaiter().GetResult();
+                Check(fallback.Ok && fallback.ApiBase == LauncherAuth.FallbackApiBase, "sign in falls back past a base that times out");
+            }
 
             routes.Routes[News.Url] = Encoding.UTF8.GetBytes("[{\"category\":\"event\",\"date\":\"2026-12-01\",\"title\":\"服务器公告\"}]");
             List<NewsItem> served = News.Load(client, CancellationToken.None, false).GetAwaiter().GetResult();
