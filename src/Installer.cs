@@ -665,7 +665,8 @@ internal static class Installer
     /// <summary>
     /// Moves every staged file over root, overwriting, skipping protected paths and discarding the
     /// stage marker. The manifest moves last, so an interrupted merge never leaves a manifest
-    /// describing files not yet in place.
+    /// describing files not yet in place, and the marker goes after it, so the next Install still
+    /// recognizes the stage of an interrupted merge.
     /// </summary>
     internal static void MoveStagedIntoRoot(string stage, string root)
     {
@@ -677,7 +678,6 @@ internal static class Installer
             var rel = file.Substring(stageFull.Length + 1).Replace('\\', '/');
             if (rel.Equals(".chronicle-stage", StringComparison.OrdinalIgnoreCase))
             {
-                DeleteFileSafe(file);
                 continue;
             }
             if (rel.Equals("install-manifest.json", StringComparison.OrdinalIgnoreCase))
@@ -696,6 +696,7 @@ internal static class Installer
         var manifestDest = SafePath(root, "install-manifest.json");
         if (File.Exists(manifestDest)) DeleteFileSafe(manifestDest);
         File.Move(incomingManifest, manifestDest);
+        DeleteFileSafe(Path.Combine(stageFull, ".chronicle-stage"));
         // Removing the stage is best effort; leftover files do not fail the install.
         try { if (Directory.Exists(stageFull)) Directory.Delete(stageFull, true); } catch (Exception) { }
     }
