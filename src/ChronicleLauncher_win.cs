@@ -62,7 +62,7 @@ internal static class LauncherUpdater
         // only after Json.Integer succeeds, and version and url are null-checked before Length and
         // SameOrigin use them.
         Require(Json.Integer(data, "schema", out schema) && schema == 1 &&
-                Json.String(data, "product_id") == "LANSANOR-Chronicle-Launcher-Windows" &&
+                Json.String(data, "product_id") == Release.LauncherProduct &&
                 Json.String(data, "platform") == "Win64" &&
                 Json.String(data, "channel") == channel &&
                 !string.IsNullOrWhiteSpace(version) && version.Length <= 64 &&

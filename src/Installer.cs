@@ -177,20 +177,20 @@ internal static class Installer
     {
         if (pinned)
         {
-            Require(HashBytes(bytes) == "4aaeb4b99af7aff2b44575a41cb5bd0f0af27057227943330dfb0d720c5ae322", "安装清单校验失败，请稍后重试。");
+            Require(HashBytes(bytes) == Release.ManifestHash, "安装清单校验失败，请稍后重试。");
         }
         // Leading U+FEFF is stripped because UTF-8 decoding keeps the byte-order mark as a
         // character in front of the JSON.
         var manifest = Release.Json.Deserialize<InstallManifest>(Encoding.UTF8.GetString(bytes).TrimStart('\uFEFF'));
-        Require(manifest != null && manifest.schema == 1 && manifest.product_id == "LANSANOR-Chronicle-Windows" && manifest.platform == "Win64"
+        Require(manifest != null && manifest.schema == 1 && manifest.product_id == Release.Product && manifest.platform == "Win64"
             && manifest.channel == "stable" && manifest.files != null && manifest.files.Count > 0 && manifest.files.Count <= 12000,
             "游戏安装清单无效。");
         if (pinned)
         {
             // The listed file sizes plus the manifest's own length must equal the same fixed total
             // that Install uses as its extraction requirement.
-            Require(manifest.build == 2026120901L && manifest.distribution == "limgrave" && manifest.files.Count == 3417
-                && manifest.files.Sum(f => f.bytes) + bytes.Length == 6485605768L, "安装版本不匹配。");
+            Require(manifest.build == Release.Build && manifest.distribution == "limgrave" && manifest.files.Count == Release.ManifestFiles
+                && manifest.files.Sum(f => f.bytes) + bytes.Length == Release.InstallBytes, "安装版本不匹配。");
         }
         // Case-insensitive because Windows names are: "a.txt" and "A.txt" would land on one file,
         // so the second is rejected as a duplicate.
@@ -253,7 +253,7 @@ internal static class Installer
     private static bool IsLimgrave(InstallManifest manifest)
     {
         return manifest != null
-            && manifest.build >= 2026120901L
+            && manifest.build >= Release.Build
             && manifest.distribution == "limgrave"
             && manifest.files.Any(file => file.path == "PRO_C/Content/MobileTerminal/index.html");
     }
@@ -318,8 +318,7 @@ internal static class Installer
     /// </summary>
     internal static async Task<byte[]> GetManifest(HttpClient client, CancellationToken token)
     {
-        var url = "https://download.chronicle.example/windows/releases/2026120901/windows-install-manifest.json";
-        using (var response = await client.GetAsync(url, HttpCompletionOption.ResponseHeadersRead, token).ConfigureAwait(false))
+        using (var response = await client.GetAsync(Release.ManifestUrl, HttpCompletionOption.ResponseHeadersRead, token).ConfigureAwait(false))
         {
             response.EnsureSuccessStatusCode();
             var contentLength = response.Content.Headers.ContentLength;
@@ -370,7 +369,7 @@ internal static class Installer
     {
         return Download(
             client,
-            "https://download.chronicle.example/windows/releases/2026120901/Chronicle-Limgrave-Win64-2026120901.zip",
+            Release.ArchiveUrl,
             path, total, progress, token, 0, 65,
             "正在下载");
     }
@@ -455,7 +454,7 @@ internal static class Installer
     /// sit under "Windows/", appear once and match its record in size and SHA-256; the embedded
     /// manifest must match manifestHash; and at the end every record must have been seen.
     /// </summary>
-    internal static void WalkArchive(string archive, InstallManifest manifest, string destination, IProgress<ProgressInfo> progress, CancellationToken token, string manifestHash = "4aaeb4b99af7aff2b44575a41cb5bd0f0af27057227943330dfb0d720c5ae322")
+    internal static void WalkArchive(string archive, InstallManifest manifest, string destination, IProgress<ProgressInfo> progress, CancellationToken token, string manifestHash = Release.ManifestHash)
     {
         var records = manifest.files.ToDictionary(f => f.path, StringComparer.OrdinalIgnoreCase);
         var seen = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
@@ -466,8 +465,8 @@ internal static class Installer
             foreach (var entry in zip.Entries)
             {
                 token.ThrowIfCancellationRequested();
-                Require(entry.FullName.StartsWith("Windows/", StringComparison.Ordinal), "安装包目录与发布清单不符。");
-                var relative = entry.FullName.Substring("Windows/".Length);
+                Require(entry.FullName.StartsWith(Release.ArchivePrefix, StringComparison.Ordinal), "安装包目录与发布清单不符。");
+                var relative = entry.FullName.Substring(Release.ArchivePrefix.Length);
                 var output = SafePath(destination ?? Path.Combine(Path.GetTempPath(), "ChronicleArchiveValidation"), relative);
                 // The upper 16 bits of a zip entry's external attributes hold the Unix mode; file
                 // type 0xA000 marks a symbolic link.
@@ -728,7 +727,7 @@ internal static class Installer
             "安装目录已有文件，请选择一个空文件夹；现有游戏可直接选择其安装位置。");
         // Stage and cache are siblings of root, e.g. "D:\Game.<build>.installing", so they stay on
         // the same drive and the final Directory.Move is a rename.
-        var stage = root + "." + 2026120901L + ".installing";
+        var stage = root + "." + Release.Build + ".installing";
         var download = root + ".download-cache";
         NoReparse(stage); NoReparse(download);
         var stageMarker = Path.Combine(stage, ".chronicle-stage");
@@ -736,7 +735,7 @@ internal static class Installer
         // folder of that name is left alone.
         if (Directory.Exists(stage))
         {
-            Require(File.Exists(stageMarker) && File.ReadAllText(stageMarker) == "LANSANOR-Chronicle-Windows:" + 2026120901L,
+            Require(File.Exists(stageMarker) && File.ReadAllText(stageMarker) == Release.Product + ":" + Release.Build,
                 "临时安装目录已被其他文件占用。");
         }
         Directory.CreateDirectory(download);
@@ -748,14 +747,14 @@ internal static class Installer
         {
             progress.Report(new ProgressInfo("正在检查游戏安装清单…", 0)); var manifestBytes = await GetManifest(client, token).ConfigureAwait(false);
             var manifest = ReadManifest(manifestBytes, true);
-            var path = SafePath(download, "Chronicle-" + 2026120901L + ".zip.part");
+            var path = SafePath(download, "Chronicle-" + Release.Build + ".zip.part");
             var downloaded = File.Exists(path) ? new FileInfo(path).Length : 0L;
             var existingBytes = Directory.Exists(stage) ? StagedBytes(stage) : 0L;
             // Needed space is the remaining download plus the remaining extraction plus a fixed
             // 512 MiB margin. Legacy installs leave extraction out here, because old files can be
             // cleared after the download.
-            var remainingDownloadBytes = Math.Max(0L, 5880103463L - downloaded);
-            var remainingExtractionBytes = Math.Max(0L, 6485605768L - existingBytes);
+            var remainingDownloadBytes = Math.Max(0L, Release.ArchiveBytes - downloaded);
+            var remainingExtractionBytes = Math.Max(0L, Release.InstallBytes - existingBytes);
             var requiredBytes = legacyUnzip
                 ? remainingDownloadBytes + 536870912L
                 : remainingDownloadBytes + remainingExtractionBytes + 536870912L;
@@ -764,11 +763,11 @@ internal static class Installer
                 legacyUnzip
                     ? "磁盘空间不足。下载精简新版安装包至少需要预留 7 GB 可用空间；校验完成后将自动清理旧版本释放空间。"
                     : "磁盘空间不足。首次安装建议预留 " + Release.RequiredDiskGB + " GB；安装完成后会清理下载缓存。");
-            await Download(client, path, 5880103463L, progress, token).ConfigureAwait(false);
+            await Download(client, path, Release.ArchiveBytes, progress, token).ConfigureAwait(false);
             progress.Report(new ProgressInfo("正在校验完整安装包，请稍候…", 66));
             // A bad archive is deleted, so the next attempt starts from zero instead of resuming
             // after a corrupt prefix.
-            if (HashFile(path, token) != "c40d4198cda4bbff982e6636d7dee6cbfddf075502439b477b0690eb769a19ff") { File.Delete(path); throw new IOException("下载文件校验失败，已移除损坏缓存。点击继续下载可重新下载。"); }
+            if (HashFile(path, token) != Release.ArchiveHash) { File.Delete(path); throw new IOException("下载文件校验失败，已移除损坏缓存。点击继续下载可重新下载。"); }
             var swappedToFreeSpace = false;
             // Old files are cleared before extraction only when space is short; otherwise the old
             // version stays playable until extraction succeeds.
@@ -783,7 +782,7 @@ internal static class Installer
             Directory.CreateDirectory(stage);
             // Written before extraction so an interrupted stage is recognized next time, and
             // WalkArchive then skips files that already verify.
-            File.WriteAllText(stageMarker, "LANSANOR-Chronicle-Windows:" + 2026120901L);
+            File.WriteAllText(stageMarker, Release.Product + ":" + Release.Build);
             WalkArchive(path, manifest, stage, progress, token);
             token.ThrowIfCancellationRequested();
             if (!legacyUnzip)
@@ -819,7 +818,7 @@ internal static class Installer
         try
         {
             root = NormalizeRoot(root);
-            var path = SafePath(root + ".download-cache", "Chronicle-" + 2026120901L + ".zip.part");
+            var path = SafePath(root + ".download-cache", "Chronicle-" + Release.Build + ".zip.part");
             return File.Exists(path) ? new FileInfo(path).Length : 0L;
         }
         catch { return 0L; }
@@ -869,9 +868,8 @@ internal static class Installer
     /// </summary>
     internal static string UpdateFeedIni(string text, long build)
     {
-        Require(build >= 2026102302L,
+        Require(build >= Release.MinimumInstalledBuild,
             "当前客户端过旧，请安装官网最新版启动器和游戏。");
-        var author = "https://download.chronicle.example/updates/windows/stable/manifest.json";
         // Splitting after each "\n" keeps line endings inside each line, so Concat rebuilds the
         // file exactly: "a\r\nb" becomes "a\r\n" and "b".
         var lines = Regex.Split(text, @"(?<=\n)");
@@ -903,7 +901,7 @@ internal static class Installer
                 // "x" stays quoted.
                 var quoted = oldValue.Length >= 2 && oldValue[0] == '"' && oldValue[oldValue.Length - 1] == '"';
                 if (quoted) unquoted = oldValue.Substring(1, oldValue.Length - 2);
-                Require(unquoted == "https://download.chronicle.example/updates/windows/stable/manifest.json" ||
+                Require(unquoted == Release.UpdateFeedUrl ||
                     unquoted == "https://chronicle.example/updates/windows/stable/manifest.json" ||
                     new[]
                     {
@@ -916,7 +914,7 @@ internal static class Installer
                     "当前游戏使用自定义更新地址，请先手动检查 UserGame.ini；启动器保留了该设置。");
                 // For `ManifestUrl = "old" ; note` with CRLF, the prefix `ManifestUrl = `, the
                 // quotes, ` ; note` and the CRLF all stay; only the URL changes.
-                lines[index] = match.Groups["prefix"].Value + (quoted ? "\"" + author + "\"" : author) +
+                lines[index] = match.Groups["prefix"].Value + (quoted ? "\"" + Release.UpdateFeedUrl + "\"" : Release.UpdateFeedUrl) +
                     match.Groups["suffix"].Value + match.Groups["newline"].Value;
             }
         }
