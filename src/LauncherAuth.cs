@@ -559,14 +559,14 @@ internal static class LauncherAuth
                         }
                         if (obj == null)
                             continue;
-                        string st = Json.String(obj, "sessionToken");
+                        string sessionToken = Json.String(obj, "sessionToken");
                         string serverUid = Json.String(obj, "uid");
-                        if (String.IsNullOrEmpty(st) || !IsValidUid(serverUid))
+                        if (String.IsNullOrEmpty(sessionToken) || !IsValidUid(serverUid))
                             return new AuthResponse { Ok = false, Error = "认证响应不完整，请稍后重试。" };
                         AuthResponse ok = new AuthResponse();
                         ok.Ok = true;
                         ok.Uid = serverUid;
-                        ok.SessionToken = st;
+                        ok.SessionToken = sessionToken;
                         // Records the base that answered, so the profile request and the saved
                         // state use that server.
                         ok.ApiBase = baseUrl;

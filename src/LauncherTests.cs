@@ -506,10 +506,9 @@ internal static class LauncherTests
         // to create its parent directories.
         string onnxPathLimgrave = "Engine/Plugins/NNE/NNERuntimeORT/Binaries/ThirdParty/Onnxruntime/Win64/onnxruntime.dll";
         string onnxUrl = "https://download.chronicle.example/updates/windows/2026120902/onnxruntime.dll";
-        JavaScriptSerializer jLim = Release.Json;
         // Second feed: build 2026120902 on base 2026120901, with one added file and a delete_files
         // list naming the two obsolete paths.
-        string deleteFeed = jLim.Serialize(new Dictionary<string, object>
+        string deleteFeed = Release.Json.Serialize(new Dictionary<string, object>
         {
             { "schema", 1 },
             { "product_id", "LANSANOR-Chronicle-Windows" },
@@ -524,11 +523,11 @@ internal static class LauncherTests
         });
         UpdatePlan planDel = Patcher.ParseFeed(deleteFeed, "https://download.chronicle.example/updates/windows/stable/manifest.json", 2026120901L, "stable");
         Check(planDel.delete_files.Count == 2, "parse delete_files list");
-        RouteHandler handler2 = new RouteHandler();
-        handler2.Routes["https://download.chronicle.example/updates/windows/stable/manifest.json"] =
+        RouteHandler deleteHandler = new RouteHandler();
+        deleteHandler.Routes["https://download.chronicle.example/updates/windows/stable/manifest.json"] =
             Encoding.UTF8.GetBytes(deleteFeed);
-        handler2.Routes[onnxUrl] = onnxData;
-        using (HttpClient client2 = Installer.Client(handler2))
+        deleteHandler.Routes[onnxUrl] = onnxData;
+        using (HttpClient deleteClient = Installer.Client(deleteHandler))
         {
             string markerBeforeLocked = Path.Combine(gameDel, "client-build.json");
             // Windows only: Mono elsewhere does not enforce FileShare.None.
@@ -539,7 +538,7 @@ internal static class LauncherTests
                 using (FileStream locked = new FileStream(markerBeforeLocked, FileMode.Open, FileAccess.Read, FileShare.None))
                 {
                     bool lockFail = false;
-                    try { Patcher.Update(client2, gameDel, planDel, new QuietProgress(), CancellationToken.None).GetAwaiter().GetResult(); }
+                    try { Patcher.Update(deleteClient, gameDel, planDel, new QuietProgress(), CancellationToken.None).GetAwaiter().GetResult(); }
                     catch (IOException) { lockFail = true; }
                     catch (UnauthorizedAccessException) { lockFail = true; }
                     Check(lockFail, "locked marker aborts delete_files update");
@@ -552,7 +551,7 @@ internal static class LauncherTests
             // deletions are reported. Payload, held deletions, manifest and marker must be back.
             byte[] manifestBeforeDelete = File.ReadAllBytes(Path.Combine(gameDel, "install-manifest.json"));
             RelayProgress failAfterSwap = new RelayProgress(p => { if (p.Text.StartsWith("正在清理", StringComparison.Ordinal)) throw new IOException("injected commit failure"); });
-            Reject(() => { Patcher.Update(client2, gameDel, planDel, failAfterSwap, CancellationToken.None).GetAwaiter().GetResult(); }, "failed commit aborts delete_files update");
+            Reject(() => { Patcher.Update(deleteClient, gameDel, planDel, failAfterSwap, CancellationToken.None).GetAwaiter().GetResult(); }, "failed commit aborts delete_files update");
             Check(!File.Exists(Path.Combine(gameDel, onnxPathLimgrave)) && File.Exists(Path.Combine(gameDel, nvigiModel))
                   && File.Exists(Path.Combine(gameDel, obsoleteRuntime))
                   && File.ReadAllBytes(Path.Combine(gameDel, "install-manifest.json")).SequenceEqual(manifestBeforeDelete)
@@ -563,7 +562,7 @@ internal static class LauncherTests
             // empty, drop the deleted-hold folder from the backup, install the new dll and advance
             // the build. Verify reporting nothing missing shows the manifest no longer lists the
             // deleted files.
-            string backupDel = Patcher.Update(client2, gameDel, planDel, new QuietProgress(), CancellationToken.None).GetAwaiter().GetResult();
+            string backupDel = Patcher.Update(deleteClient, gameDel, planDel, new QuietProgress(), CancellationToken.None).GetAwaiter().GetResult();
             Check(!File.Exists(Path.Combine(gameDel, nvigiModel)) && !File.Exists(Path.Combine(gameDel, obsoleteRuntime)),
                 "commit deletes obsolete face model files");
             Check(!Directory.Exists(Path.Combine(gameDel, "PRO_C/Plugins/NvAudio2FaceClaire")),
@@ -607,7 +606,7 @@ internal static class LauncherTests
             // RepairFromArchive takes the open range stream, the game folder, the damaged records
             // from a fresh Verify, the entry prefix, progress and token. The stream must have made
             // at least one request, and a final Verify must find nothing damaged.
-            Repairer.RepairFromArchive(stream, game, Repairer.Verify(game, new QuietProgress(), CancellationToken.None) == null ? null : Repairer.Verify(game, new QuietProgress(), CancellationToken.None), "Windows/", new QuietProgress(), CancellationToken.None);
+            Repairer.RepairFromArchive(stream, game, Repairer.Verify(game, new QuietProgress(), CancellationToken.None), "Windows/", new QuietProgress(), CancellationToken.None);
             Check(stream.Requests > 0, "repair used ranged HTTP reads");
         }
         Check(Repairer.Verify(game, new QuietProgress(), CancellationToken.None).Count == 0, "repaired file passes verify");
@@ -1012,7 +1011,7 @@ internal static class LauncherTests
             float parsedScale;
             if (args.Length > 4 && float.TryParse(args[4], NumberStyles.Float, CultureInfo.InvariantCulture, out parsedScale) && parsedScale > 0.2f)
                 scale = parsedScale;
-            using (LauncherForm form = new LauncherForm(state, page, (string)null, scale))
+            using (LauncherForm form = new LauncherForm(state, page, null, scale))
             {
                 List<RectangleF> targets;
                 // A preview does not need the hit targets that RenderForTest returns.
@@ -1031,9 +1030,9 @@ internal static class LauncherTests
             string manifestPath = args[2];
             Stopwatch watch = Stopwatch.StartNew();
             InstallManifest archiveManifest = Installer.ReadManifest(File.ReadAllBytes(manifestPath), true);
-            // The last argument is a literal hash passed in the position where the self-test
-            // passes manifestHash.
-            Installer.WalkArchive(output, archiveManifest, null, new QuietProgress(), CancellationToken.None, "4aaeb4b99af7aff2b44575a41cb5bd0f0af27057227943330dfb0d720c5ae322");
+            // The last argument is the pinned release manifest hash, passed in the position where
+            // the self-test passes manifestHash.
+            Installer.WalkArchive(output, archiveManifest, null, new QuietProgress(), CancellationToken.None, Release.ManifestHash);
             File.WriteAllText(args[3], Release.Json.Serialize(new
             {
                 success = true,
@@ -1292,7 +1291,7 @@ internal static class LauncherTests
             // ShouldMinimizeToTrayOnClose decides per CloseReason. While close-to-tray is on, user
             // and programmatic closes go to the tray, but a Windows shutdown never does. Setting
             // the allow-exit flag, or turning close-to-tray off, lets a user close go through.
-            using (LauncherForm settingsForm = new LauncherForm((string)null, "settings", (string)null, 1f))
+            using (LauncherForm settingsForm = new LauncherForm(null, "settings", null, 1f))
             {
                 settingsForm.SetCloseToTrayForTest(true);
                 Check(settingsForm.ShouldMinimizeToTrayOnClose(CloseReason.UserClosing), "closing launcher defaults to minimizing to tray");
@@ -1314,7 +1313,7 @@ internal static class LauncherTests
             }
 
             // News overlay click handling.
-            using (LauncherForm newsForm = new LauncherForm("ready", "news", (string)null, 1f))
+            using (LauncherForm newsForm = new LauncherForm("ready", "news", null, 1f))
             {
                 List<RectangleF> newsTargets;
                 using (Bitmap image = newsForm.RenderForTest(out newsTargets))
@@ -1410,7 +1409,7 @@ internal static class LauncherTests
                 };
                 foreach (Tuple<string, string> view in views)
                 {
-                    using (LauncherForm viewForm = new LauncherForm(view.Item1, view.Item2, (string)null, scale))
+                    using (LauncherForm viewForm = new LauncherForm(view.Item1, view.Item2, null, scale))
                     {
                         List<RectangleF> hitTargets;
                         using (Bitmap image = viewForm.RenderForTest(out hitTargets))
@@ -1476,14 +1475,14 @@ internal static class LauncherTests
                     // 524288.
                     long start = chunkIndex * 262144L;
                     long end = start + 262143L;
-                    using (HttpRequestMessage request = new HttpRequestMessage(HttpMethod.Get, "https://download.chronicle.example/windows/releases/2026120901/Chronicle-Limgrave-Win64-2026120901.zip"))
+                    using (HttpRequestMessage request = new HttpRequestMessage(HttpMethod.Get, Release.ArchiveUrl))
                     {
                         request.Headers.Range = new RangeHeaderValue(start, end);
                         // ResponseHeadersRead lets the status and headers be validated before the
                         // body is read.
                         using (HttpResponseMessage response = await client.SendAsync(request, HttpCompletionOption.ResponseHeadersRead))
                         {
-                            Installer.ValidateResponse(response, start, 5880103463L, end);
+                            Installer.ValidateResponse(response, start, Release.ArchiveBytes, end);
                             byte[] chunk = await response.Content.ReadAsByteArrayAsync();
                             Check(chunk.Length == 262144, "bounded CDN range");
                             ranges.Write(chunk, 0, chunk.Length);

@@ -281,7 +281,7 @@ internal static class Patcher
     internal static async Task<byte[]> ReadLimited(HttpResponseMessage response, int limit, CancellationToken token)
     {
         long? length = response.Content.Headers.ContentLength;
-        Require(!length.HasValue || (length.HasValue && length.Value <= (long)limit), "服务器返回的内容过大。");
+        Require(!length.HasValue || (length.HasValue && length.Value <= limit), "服务器返回的内容过大。");
         // Compressed transfer encodings are refused, so the byte limit applies to the same bytes
         // that are stored and hashed.
         Require(response.Content.Headers.ContentEncoding.Count == 0, "服务器返回了不支持的文件编码。");
