@@ -873,7 +873,7 @@ internal static class Installer
         // Splitting after each "\n" keeps line endings inside each line, so Concat rebuilds the
         // file exactly: "a\r\nb" becomes "a\r\n" and "b".
         var lines = Regex.Split(text, @"(?<=\n)");
-        var chronicle = false; int found = 0, changed = 0;
+        var inUpdateSection = false; int found = 0, changed = 0;
         var section = new Regex(@"^[ \t]*\[(?<name>[^\]\r\n]+)\][ \t]*(?:;[^\r\n]*)?(?:\r?\n)?$",
             RegexOptions.CultureInvariant);
         var feed = new Regex(@"^(?<prefix>[ \t]*ManifestUrl[ \t]*=[ \t]*)(?<value>""[^""\r\n]*""|[^;\r\n]*?)(?<suffix>[ \t]*(?:;[^\r\n]*)?)(?<newline>\r?\n?)$",
@@ -883,14 +883,14 @@ internal static class Installer
             var sectionMatch = section.Match(lines[index]);
             if (sectionMatch.Success)
             {
-                chronicle = string.Equals(sectionMatch.Groups["name"].Value, "Chronicle.Update", StringComparison.OrdinalIgnoreCase);
-                if (chronicle) found++;
+                inUpdateSection = string.Equals(sectionMatch.Groups["name"].Value, "Chronicle.Update", StringComparison.OrdinalIgnoreCase);
+                if (inUpdateSection) found++;
                 continue;
             }
             // A line starting with "[" that is not a valid header fails instead of being taken
             // into the previous section.
             Require(!Regex.IsMatch(lines[index], @"^[ \t]*\["), "更新配置节格式无效，请检查 UserGame.ini。");
-            if (chronicle && Regex.IsMatch(lines[index], @"^[ \t]*ManifestUrl[ \t]*=", RegexOptions.IgnoreCase | RegexOptions.CultureInvariant))
+            if (inUpdateSection && Regex.IsMatch(lines[index], @"^[ \t]*ManifestUrl[ \t]*=", RegexOptions.IgnoreCase | RegexOptions.CultureInvariant))
             {
                 var match = feed.Match(lines[index]);
                 Require(match.Success, "更新地址格式无效，请检查 UserGame.ini。");

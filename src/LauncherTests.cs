@@ -996,7 +996,7 @@ internal static class LauncherTests
                 if (args.Length > 3 && float.TryParse(args[3], NumberStyles.Float, CultureInfo.InvariantCulture, out parsedModal) && parsedModal > 0.2f)
                     modalScale = parsedModal;
                 AccountState previewAccount = new AccountState { Uid = "601314", PlayerName = "观测者", RememberPassword = true };
-                using (LoginModalForm modal = new LoginModalForm(previewAccount, "123456", 2026120901L, true, modalScale, null))
+                using (LoginModalForm modal = new LoginModalForm(previewAccount, "123456", Release.Build, true, modalScale, null))
                 {
                     if (state == "login-modal-register")
                         modal.SetRegisterMode(true);
